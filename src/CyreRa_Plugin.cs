@@ -86,7 +86,7 @@ namespace CyreRa {
                 s_combatUntil = Time.time + CombatStanceLinger;
             }
             SetStanding(__instance,
-                surf || (CyreRaPlugin.Stance.Value == CombatStance.Standing && Time.time < s_combatUntil));
+                surf || (CyreRaPlugin.Stance.Value == CombatStance.Stand && Time.time < s_combatUntil));
         }
 
         static void SetStanding(Player player, bool standing) {

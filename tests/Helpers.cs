@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace CyreRa.Tests;
+
+// What every test starts from: the local player at the origin, rested, empty-handed and on foot, and
+// the settings and objects a test changes put back afterwards.
+public abstract class GameTest : IDisposable
+{
+    private readonly List<Action> m_undo = new();
+    private readonly List<GameObject> m_spawned = new();
+
+    protected GameTest()
+    {
+        Player.StopDoodadControl();
+        Player.AttachStop();
+        Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+        Player.m_lookDir = Vector3.forward;
+        Player.GetInventory().RemoveAll();
+        Player.m_stamina = Player.m_maxStamina;
+        Player.m_lastMessage = "";
+        Player.m_noiseRange = 0f;
+        Input.keysHeld.Clear();
+        Input.keysDown.Clear();
+        GameFixture.ClearLog();
+    }
+
+    protected static Player Player => Player.m_localPlayer;
+
+    // The setting takes the value until the test ends.
+    protected void Set<T>(ConfigEntry<T> entry, T value)
+    {
+        T old = entry.Value;
+        m_undo.Add(() => entry.Value = old);
+        entry.Value = value;
+    }
+
+    // An object placed in the world for this test only.
+    protected GameObject Spawn(GameObject prefab, Vector3 at)
+    {
+        GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
+        m_spawned.Add(go);
+        return go;
+    }
+
+    protected GameObject Spawn(string prefab, Vector3 at) => Spawn(ZNetScene.instance.GetPrefab(prefab), at);
+
+    // A hover log placed as the game places a piece: an instance of its hammer prefab.
+    protected HoverLog PlaceLog(string variant, Vector3 at) => Spawn(HoverLogPrefabs.PrefabFor(variant), at).GetComponent<HoverLog>();
+
+    public void Dispose()
+    {
+        Player.StopDoodadControl();
+        Player.AttachStop();
+        foreach (GameObject go in m_spawned)
+        {
+            Object.DestroyImmediate(go);
+        }
+        m_undo.Reverse();
+        m_undo.ForEach(undo => undo());
+    }
+}
