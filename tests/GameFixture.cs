@@ -29,9 +29,13 @@ public sealed class GameFixture
         ConfigFolder = Path.Combine(Path.GetTempPath(), "cyrera-tests-" + Guid.NewGuid().ToString("N"));
         LoadPlugin(ConfigFolder);
         Content.Create();
+        StartupLog = Log;
     }
 
     public string ConfigFolder { get; }
+
+    // What loading the plug-in and waking the game logged.
+    public string StartupLog { get; }
 
     public static string ConfigPath(string folder) => Path.Combine(folder, CyreRaPlugin.PluginGUID + ".cfg");
 
