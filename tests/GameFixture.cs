@@ -29,6 +29,7 @@ public sealed class GameFixture
         ConfigFolder = Path.Combine(Path.GetTempPath(), "cyrera-tests-" + Guid.NewGuid().ToString("N"));
         LoadPlugin(ConfigFolder);
         Content.Create();
+        Frame.Step();
         StartupLog = Log;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
+using Xunit;
 using Object = UnityEngine.Object;
 
 namespace CyreRa.Tests;
@@ -19,10 +20,14 @@ public abstract class GameTest : IDisposable
         Player.AttachStop();
         Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
         Player.m_lookDir = Vector3.forward;
+        Player.m_moveDir = Vector3.zero;
+        Player.m_body.linearVelocity = Vector3.zero;
         Player.GetInventory().RemoveAll();
         Player.m_stamina = Player.m_maxStamina;
         Player.m_lastMessage = "";
         Player.m_noiseRange = 0f;
+        Player.m_eitr = Player.m_maxEitr = 0f;
+        ZoneSystem.instance.m_waterLevel = -30f;
         Input.keysHeld.Clear();
         Input.keysDown.Clear();
         GameFixture.ClearLog();
@@ -50,6 +55,27 @@ public abstract class GameTest : IDisposable
 
     // A hover log placed as the game places a piece: an instance of its hammer prefab.
     protected HoverLog PlaceLog(string variant, Vector3 at) => Spawn(HoverLogPrefabs.PrefabFor(variant), at).GetComponent<HoverLog>();
+
+    // Fuels the log and gets on it with E, as a player does.
+    protected static void Mount(HoverLog log, int fuel = 20)
+    {
+        Content.Give(Player, "Resin", fuel);
+        log.Interact(Player, false, true);
+        log.Interact(Player, false, false);
+        Assert.Same(log, Player.GetDoodadController());
+    }
+
+    // The player's controls for each frame of that many seconds.
+    protected static void Drive(Vector3 move, float seconds, bool run = false, bool jump = false, bool attack = false)
+    {
+        for (float t = 0f; t < seconds; t += Time.fixedDeltaTime)
+        {
+            Player.SetControls(move, attack, attack, false, false, false, false, jump, false, run, false);
+            Frame.Step();
+        }
+    }
+
+    protected static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
 
     public void Dispose()
     {
