@@ -77,6 +77,13 @@ public abstract class GameTest : IDisposable
 
     protected static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
 
+    // Points the player's look from the eyes at the point.
+    protected static void LookAt(Vector3 point) => Player.m_lookDir = (point - Player.transform.position - Vector3.up * 1.6f).normalized;
+
+    protected static ZDO ZdoOf(Component component) => component.GetComponent<ZNetView>().GetZDO();
+
+    protected static float Fuel(HoverLog log) => ZdoOf(log).GetFloat("CyreRa_fuel".GetStableHashCode());
+
     public void Dispose()
     {
         Player.StopDoodadControl();
