@@ -46,12 +46,17 @@ public abstract class GameTest : IDisposable
     // An object placed in the world for this test only.
     protected GameObject Spawn(GameObject prefab, Vector3 at)
     {
-        GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
-        m_spawned.Add(go);
-        return go;
+        return Spawned(Object.Instantiate(prefab, at, Quaternion.identity));
     }
 
     protected GameObject Spawn(string prefab, Vector3 at) => Spawn(ZNetScene.instance.GetPrefab(prefab), at);
+
+    // An object the game made during this test.
+    protected GameObject Spawned(GameObject go)
+    {
+        m_spawned.Add(go);
+        return go;
+    }
 
     // A hover log placed as the game places a piece: an instance of its hammer prefab.
     protected HoverLog PlaceLog(string variant, Vector3 at) => Spawn(HoverLogPrefabs.PrefabFor(variant), at).GetComponent<HoverLog>();
