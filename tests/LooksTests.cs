@@ -61,6 +61,10 @@ public class LooksTests : GameTest
     [Fact]
     public void AHitShowsTheCartsEffectAndShakesTheFrame()
     {
+        while (GameObject.Find("vfx_HitSparks(Clone)") is GameObject earlier)
+        {
+            Object.DestroyImmediate(earlier);
+        }
         HoverLog log = PlaceLog("Wood", new Vector3(0f, 0.4f, 2f));
         var hit = new HitData { m_point = new Vector3(0f, 0.5f, 3f) };
         hit.m_damage.m_blunt = 5f;
