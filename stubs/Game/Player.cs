@@ -145,13 +145,19 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool IsAttached() => m_attached;
 
-    // Keeps an attached player on the attach point.
+    // Keeps an attached player on the attach point, and lets go when it is gone.
     public void UpdateAttach()
     {
-        if (m_attached && m_attachPoint != null)
+        if (!m_attached)
         {
-            transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
+            return;
         }
+        if (m_attachPoint == null)
+        {
+            AttachStop();
+            return;
+        }
+        transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
     }
 
     // A bow is drawn for as long as the update runs, but not by someone sitting or riding.
