@@ -1791,7 +1791,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     // A new point is laid every 1.5 m of travel, and points older than 4 s are dropped.
     if (m_cloud.Count == 0 || Vector3.Distance(m_cloud[m_cloud.Count - 1].Item1, pos) > 1.5f)
       m_cloud.Add((pos, Time.time));
-    m_cloud.RemoveAll(p => Time.time - p.Item2 > 4f);
+    m_cloud.RemoveAll(p => Time.time - p.Item2 > PoisonCloud.Lifetime);
     m_cloudTimer -= dt;
     if (m_cloudTimer > 0f)
       return;
@@ -1800,7 +1800,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     foreach ((Vector3 point, _) in m_cloud)
     {
       s_inCloud.Clear();
-      Character.GetCharactersInRange(point, 2f, s_inCloud);
+      Character.GetCharactersInRange(point, PoisonCloud.Radius, s_inCloud);
       foreach (Character character in s_inCloud)
       {
         if (character == player || character.IsDead() || !CanHarm(character))
