@@ -93,6 +93,25 @@ public class RidingTests : GameTest
         Assert.False(Riding(log));
     }
 
+    // Hops in the air are counted: none for the plain log, two for the Yggdrasil log.
+    [Theory]
+    [InlineData("Wood", 0)]
+    [InlineData("YggdrasilWood", 2)]
+    public void AirHopsAreLimitedByTheVariant(string variant, int airHops)
+    {
+        HoverLog log = PlaceLog(variant, new Vector3(0f, 0.4f, 2f));
+        Mount(log);
+        Drive(Vector3.zero, 1f);
+        Drive(Vector3.zero, 0.02f, jump: true);
+        for (int hop = 0; hop <= airHops; hop++)
+        {
+            Drive(Vector3.zero, 0.3f);
+            float stamina = Player.m_stamina;
+            Drive(Vector3.zero, 0.02f, jump: true);
+            Assert.Equal(hop < airHops, Player.m_stamina < stamina - 1f);
+        }
+    }
+
     [Fact]
     public void ALogFliesAtItsSpeedsAndHoversLowerAtRest()
     {
