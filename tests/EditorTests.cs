@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -13,15 +10,12 @@ public class EditorTests : GameTest
     // and clicks.
     private static void Draw(string typed, string clicked = null)
     {
-        ConfigEntryBase entry = CyreRaPlugin.SledAnimals;
-        object attributes = entry.Description.Tags.Single();
-        var drawer = (Action<ConfigEntryBase>)attributes.GetType().GetField("CustomDrawer").GetValue(attributes);
         GUILayout.labels.Clear();
         GUILayout.buttons.Clear();
         (GUILayout.typedText, GUILayout.clickedButton) = (typed, clicked);
         try
         {
-            drawer(entry);
+            DrawerOf(CyreRaPlugin.SledAnimals)(CyreRaPlugin.SledAnimals);
         }
         finally
         {

@@ -89,10 +89,7 @@ public class FuelTests : GameTest
         Content.Give(Player, "Resin", 5);
         Content.Give(Player, "SurtlingCore", 1);
         Content.Give(Player, "RoundLog", 1);
-        var hit = new HitData();
-        hit.m_damage.m_blunt = 5f;
-        hit.SetAttacker(Spawn("Boar", new Vector3(3f, 0f, 3f)).GetComponent<Character>());
-        log.Damage(hit);
+        log.Damage(Hit(Boar(new Vector3(3f, 0f, 3f)), 5f));
         log.Interact(Player, false, true);
         Assert.Equal("Repaired with 1 RoundLog", Player.m_lastMessage);
         log.Interact(Player, false, true);

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using CyreRa;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -84,6 +85,24 @@ public abstract class GameTest : IDisposable
 
     // Points the player's look from the eyes at the point.
     protected static void LookAt(Vector3 point) => Player.m_lookDir = (point - Player.transform.position - Vector3.up * 1.6f).normalized;
+
+    // A blow from the attacker, landing where the attacker stands.
+    protected static HitData Hit(Character attacker, float damage)
+    {
+        var hit = new HitData { m_point = attacker.transform.position };
+        hit.m_damage.m_blunt = damage;
+        hit.SetAttacker(attacker);
+        return hit;
+    }
+
+    protected Character Boar(Vector3 at) => Spawn("Boar", at).GetComponent<Character>();
+
+    // The settings drawer that the Configuration Manager plug-in finds on the entry.
+    protected static Action<ConfigEntryBase> DrawerOf(ConfigEntryBase entry)
+    {
+        object attributes = entry.Description.Tags.Single();
+        return (Action<ConfigEntryBase>)attributes.GetType().GetField("CustomDrawer").GetValue(attributes);
+    }
 
     protected static ZDO ZdoOf(Component component) => component.GetComponent<ZNetView>().GetZDO();
 

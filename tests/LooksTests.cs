@@ -66,9 +66,7 @@ public class LooksTests : GameTest
             Object.DestroyImmediate(earlier);
         }
         HoverLog log = PlaceLog("Wood", new Vector3(0f, 0.4f, 2f));
-        var hit = new HitData { m_point = new Vector3(0f, 0.5f, 3f) };
-        hit.m_damage.m_blunt = 5f;
-        hit.SetAttacker(Spawn("Boar", new Vector3(0f, 0f, 4f)).GetComponent<Character>());
+        HitData hit = Hit(Boar(new Vector3(0f, 0f, 4f)), 5f);
         log.Damage(hit);
         GameObject sparks = Spawned(GameObject.Find("vfx_HitSparks(Clone)"));
         Assert.Equal(hit.m_point, sparks.transform.position);

@@ -60,10 +60,7 @@ public class RidingTests : GameTest
         Assert.True(Riding(log));
         log.Interact(Player, false, false);
 
-        var hit = new HitData();
-        hit.m_damage.m_blunt = 100f;
-        hit.SetAttacker(Spawn("Boar", new Vector3(0f, 0f, 4f)).GetComponent<Character>());
-        log.Damage(hit);
+        log.Damage(Hit(Boar(new Vector3(0f, 0f, 4f)), 100f));
         log.Interact(Player, false, false);
         Assert.Equal("It's wrecked. Repair it with 10 Wood (Shift+E)", Player.m_lastMessage);
         Assert.False(Riding(log));

@@ -102,12 +102,10 @@ Recipe = Fish1:2
         File.WriteAllText(path, File.ReadAllText(path).Replace("Steering = Camera", "Steering = Keys").Replace("Fuel Capacity = 20", "Fuel Capacity = 35"));
 
         ConfigEntryBase reload = config["1 - Riding", "Reload Config From Disk"];
-        object attributes = reload.Description.Tags.Single();
-        var drawer = (Action<ConfigEntryBase>)attributes.GetType().GetField("CustomDrawer").GetValue(attributes);
         GUILayout.clickedButton = "Reload now";
         try
         {
-            drawer(reload);
+            DrawerOf(reload)(reload);
         }
         finally
         {

@@ -40,14 +40,6 @@ public class SledTests : GameTest
         return creatures;
     }
 
-    private static HitData HitFrom(Character attacker, float damage)
-    {
-        var hit = new HitData { m_point = attacker.transform.position };
-        hit.m_damage.m_blunt = damage;
-        hit.SetAttacker(attacker);
-        return hit;
-    }
-
     private static (string prefab, int level, float health)[] Team(HoverLog sled) =>
         sled.GetComponent<HoverSled>().Team().Select(a => (a.Prefab, a.Level, a.Health)).ToArray();
 
@@ -152,9 +144,9 @@ public class SledTests : GameTest
         HoverSled sled = HitchedSled(hare: true);
         HoverLog log = sled.GetComponent<HoverLog>();
         Character boar = Creature("Boar", new Vector3(0f, 0f, 6f));
-        GameObject.Find("SoldaFen_TeamBody").GetComponent<SledTeamHitbox>().Damage(HitFrom(boar, 40f));
+        GameObject.Find("SoldaFen_TeamBody").GetComponent<SledTeamHitbox>().Damage(Hit(boar, 40f));
         Assert.Equal(new[] { 80f - 10f, 20f - 10f }, sled.Team().Select(a => a.Health));
-        log.Damage(HitFrom(boar, 40f));
+        log.Damage(Hit(boar, 40f));
         Assert.Equal(new[] { 80f - 10f - 10f, 0f }, sled.Team().Select(a => a.Health));
         Assert.Equal("Hare is exhausted! Feed it to get it pulling again", Player.m_lastMessage);
         Assert.Equal(8.5f * 0.8f, sled.TopSpeed(), 4);

@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -7,15 +6,7 @@ namespace CyreRa.Tests;
 [Collection("Game")]
 public class WearTests : GameTest
 {
-    private HitData HitBy(Character attacker, float damage)
-    {
-        var hit = new HitData { m_point = attacker.transform.position };
-        hit.m_damage.m_blunt = damage;
-        hit.SetAttacker(attacker);
-        return hit;
-    }
-
-    private Character Boar() => Spawn("Boar", new Vector3(3f, 0f, 3f)).GetComponent<Character>();
+    private Character Boar() => Boar(new Vector3(3f, 0f, 3f));
 
     // A rock in the way, hit at that change of speed.
     private Collision Crash(HoverLog log, float speed)
@@ -29,9 +20,9 @@ public class WearTests : GameTest
     public void HitsAndCrashesWearTheLogUntilItIsWreckedAndRepairsMendIt()
     {
         HoverLog log = PlaceLog("Wood", new Vector3(0f, 0.4f, 2f));
-        log.Damage(HitBy(Player, 50f));
+        log.Damage(Hit(Player, 50f));
         Assert.Contains("Condition: 100%", log.GetHoverText());
-        log.Damage(HitBy(Boar(), 30f));
+        log.Damage(Hit(Boar(), 30f));
         Assert.Contains("Condition: 70%", log.GetHoverText());
 
         Mount(log);
@@ -46,7 +37,7 @@ public class WearTests : GameTest
         Assert.Equal(velocity * 0.7f + Vector3.up * 3f, Player.m_body.linearVelocity);
 
         Mount(log);
-        log.Damage(HitBy(Boar(), 60f));
+        log.Damage(Hit(Boar(), 60f));
         Assert.Null(Player.GetDoodadController());
         Assert.Equal("Your log is wrecked! Bring 10 Wood to repair it", Player.m_lastMessage);
         Frame.Run(1f);
@@ -78,7 +69,7 @@ public class WearTests : GameTest
         Set(CyreRaPlugin.WearEnabled, false);
         HoverLog log = PlaceLog("Wood", new Vector3(0f, 0.4f, 2f));
         Mount(log);
-        log.Damage(HitBy(Boar(), 500f));
+        log.Damage(Hit(Boar(), 500f));
         Frame.Collide(log.gameObject, Crash(log, 6f));
         Assert.Same(log, Player.GetDoodadController());
         Assert.DoesNotContain("Condition", log.GetHoverText());
