@@ -55,7 +55,6 @@ public struct Vector3
     public static Vector3 forward => new(0f, 0f, 1f);
     public static Vector3 back => new(0f, 0f, -1f);
     public static Vector3 right => new(1f, 0f, 0f);
-    public static Vector3 left => new(-1f, 0f, 0f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
 
