@@ -1,6 +1,7 @@
 // Stand-in for the game's own content and start-up (not the real game): the prefabs CyreRa reads
 // (items, the hammer's pieces, tree logs, creatures, an effect), a flat terrain with the sea below it,
 // the game's managers and the local player. Plain shapes and values; used by the example and tests.
+// This game version has no Deep North, so no Frostwood: the log made of it is skipped.
 using System.Collections.Generic;
 using UnityEngine;
 
