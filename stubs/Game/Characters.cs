@@ -184,6 +184,15 @@ public class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetCenterPoint() => GetComponentInChildren<Collider>() is Collider body ? body.bounds.center : transform.position;
 
+    // The nearest thing along the ray that is not part of this character.
+    public bool RaycastPastSelf(Vector3 origin, Vector3 direction, float range, out RaycastHit hit)
+    {
+        var hits = new RaycastHit[16];
+        int count = Physics.RaycastNonAlloc(origin, direction, hits, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        hit = hits.Take(count).FirstOrDefault(h => !h.collider.transform.IsChildOf(transform));
+        return hit.collider != null;
+    }
+
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
 
     public void Damage(HitData hit) => m_currentHealth -= hit.GetTotalDamage();
@@ -234,19 +243,12 @@ public class Attack
     public void DoMeleeAttack()
     {
         Vector3 look = m_character is Player player ? player.GetLookDir() : m_character.transform.forward;
-        var hits = new RaycastHit[16];
-        int count = Physics.RaycastNonAlloc(m_character.GetCenterPoint(), look, hits, m_attackRange, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-        foreach (RaycastHit hit in hits.Take(count))
+        if (m_character.RaycastPastSelf(m_character.GetCenterPoint(), look, m_attackRange, out RaycastHit hit))
         {
-            if (hit.collider.transform.IsChildOf(m_character.transform))
-            {
-                continue;
-            }
             var data = new HitData { m_point = hit.point, m_dir = look };
             data.m_damage.m_blunt = m_damage;
             data.SetAttacker(m_character);
             hit.collider.GetComponentInParent<IDestructible>()?.Damage(data);
-            return;
         }
     }
 }

@@ -170,20 +170,9 @@ public class Player : Humanoid
     // The first thing along the look from the eyes, within reach.
     public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
-        hover = null;
-        hoverCreature = null;
-        var hits = new RaycastHit[16];
-        int count = Physics.RaycastNonAlloc(transform.position + Vector3.up * 1.6f, m_lookDir, hits, m_maxInteractDistance,
-            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
-        for (int i = 0; i < count; i++)
-        {
-            if (!hits[i].collider.transform.IsChildOf(transform))
-            {
-                hover = hits[i].collider.gameObject;
-                hoverCreature = hover.GetComponentInParent<Character>();
-                return;
-            }
-        }
+        bool found = RaycastPastSelf(transform.position + Vector3.up * 1.6f, m_lookDir, m_maxInteractDistance, out RaycastHit hit);
+        hover = found ? hit.collider.gameObject : null;
+        hoverCreature = found ? hover.GetComponentInParent<Character>() : null;
     }
 
     public GameObject GetHoverObject() => m_hovering;
