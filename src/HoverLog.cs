@@ -778,8 +778,8 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
       player.Message(MessageHud.MessageType.Center,
         $"Overloaded: this {(m_sled != null ? "sled" : "log")} struggles past {LoadCapacity:0} weight");
     // ask the owner for control; a silent owner is overruled after a moment
-    m_nview.InvokeRPC("CyreRa_RequestControl", player.GetZDOID().UserID);
     m_controlRequestedAt = Time.time;
+    m_nview.InvokeRPC("CyreRa_RequestControl", player.GetZDOID().UserID);
     return false;
   }
 

@@ -33,6 +33,14 @@ public class RidingTests : GameTest
         Assert.False(Riding(log));
         Assert.False(Player.IsAttached());
         Assert.Equal(0L, log.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_user));
+
+        // Getting off soon after getting on stays off: the answered request is not taken again.
+        log.Interact(Player, false, false);
+        Frame.Run(0.5f);
+        log.Interact(Player, false, false);
+        Frame.Run(2f);
+        Assert.False(Riding(log));
+        Assert.Equal(0L, log.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_user));
     }
 
     [Fact]
