@@ -56,8 +56,13 @@ public class BuildingTests : GameTest
     }
 
     [Fact]
-    public void AStationBelowTheLevelRefusesWithAHintEveryFiveSeconds()
+    public void ALogNeedsItsStationNearAndAtItsLevelWithAHintEveryFiveSeconds()
     {
+        GiveRecipe("Fish7");
+        Assert.False(CanBuild("Fish7"));
+        Station("piece_artisanstation", 1);
+        Assert.True(CanBuild("Fish7"));
+
         CraftingStation workbench = Station("piece_workbench", 1);
         GiveRecipe("Wood");
         Time.time += 10f;

@@ -188,12 +188,17 @@ public class Player : Humanoid
 
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
 
-    // The materials are in the inventory.
+    // The materials are in the inventory and, to build, the piece's crafting station is in range.
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (m_noPlacementCost || mode == RequirementMode.IsKnown)
         {
             return true;
+        }
+        if (mode == RequirementMode.CanBuild && piece.m_craftingStation != null
+            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null)
+        {
+            return false;
         }
         foreach (Piece.Requirement requirement in piece.m_resources)
         {
