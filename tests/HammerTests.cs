@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -20,7 +21,8 @@ public class HammerTests : GameTest
     [Fact]
     public void EachLogWithItsWoodIsOnTheHammer()
     {
-        foreach (HoverLogVariant variant in HoverLogVariant.All.Where(v => v.Key != "Frostwood"))
+        Assert.Equal(20, HoverLogVariant.All.Count);
+        foreach (HoverLogVariant variant in HoverLogVariant.All)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab("CyreRa_HoverLog_" + variant.Key);
             Assert.Contains(prefab, Hammer.m_pieces);
@@ -36,9 +38,30 @@ public class HammerTests : GameTest
             Color pixel = piece.m_icon.texture.GetPixels()[0];
             Assert.Equal(variant.Tint, new Color(pixel.r, pixel.g, pixel.b));
         }
-        Assert.Null(ZNetScene.instance.GetPrefab("CyreRa_HoverLog_Frostwood"));
-        Assert.Contains("Timberwood Hover Log: item Frostwood isn't in this game version, so this log is skipped.", m_game.StartupLog);
         Assert.Contains("[Info   :CyreRa] Wolf: walk 2, run 9 m/s", m_game.StartupLog);
+    }
+
+    [Fact]
+    public void ALogWhoseWoodIsMissingIsSkippedWithAWarning()
+    {
+        // The prefab is made once, so it is taken out of the plug-in's cache to be made again.
+        var made = (Dictionary<string, GameObject>)typeof(HoverLogPrefabs).GetField("s_prefabs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        GameObject prefab = made["Frostwood"];
+        GameObject wood = ObjectDB.instance.GetItemPrefab("Frostwood");
+        made.Remove("Frostwood");
+        ObjectDB.instance.m_items.Remove(wood);
+        try
+        {
+            HoverLogPrefabs.Build(ObjectDB.instance);
+            Assert.Null(HoverLogPrefabs.PrefabFor("Frostwood"));
+            Assert.Contains("Timberwood Hover Log: item Frostwood isn't in this game version, so this log is skipped.", GameFixture.Log);
+        }
+        finally
+        {
+            ObjectDB.instance.m_items.Add(wood);
+            made["Frostwood"] = prefab;
+            HoverLogPrefabs.Build(ObjectDB.instance);
+        }
     }
 
     [Fact]

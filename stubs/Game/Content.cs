@@ -1,7 +1,6 @@
 // Stand-in for the game's own content and start-up (not the real game): the prefabs CyreRa reads
 // (items, the hammer's pieces, tree logs, creatures, an effect), a flat terrain with the sea below it,
 // the game's managers and the local player. Plain shapes and values; used by the example and tests.
-// This game version has no Deep North, so no Frostwood: the log made of it is skipped.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,7 +19,7 @@ public static class Content
         var items = new List<GameObject>();
         var prefabs = new List<GameObject>();
 
-        foreach (string wood in new[] { "Wood", "FineWood", "RoundLog", "ElderBark", "YggdrasilWood", "Blackwood" })
+        foreach (string wood in new[] { "Wood", "FineWood", "RoundLog", "ElderBark", "YggdrasilWood", "Blackwood", "Frostwood" })
         {
             items.Add(Item(wood, 2f, 50, new Vector3(0.35f, 1.8f, 0.35f)));
         }
@@ -32,7 +31,7 @@ public static class Content
         }
         foreach (string material in new[] { "Resin", "TrophyDeer", "DeerHide", "AncientSeed", "TrollHide", "WitheredBone", "Guck",
             "DvergrKeyFragment", "Sap", "BellFragment", "BronzeNails", "SerpentScale", "FreezeGland", "GoblinTotem", "FishRaw",
-            "SurtlingCore", "RawMeat", "Carrot", "Turnip", "Blueberries", "Raspberry", "Cloudberry" })
+            "FrostCore", "Ice", "SurtlingCore", "RawMeat", "Carrot", "Turnip", "Blueberries", "Raspberry", "Cloudberry" })
         {
             items.Add(Item(material, 0.5f, 50, null));
         }
