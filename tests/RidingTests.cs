@@ -36,6 +36,7 @@ public class RidingTests : GameTest
 
         // Getting off soon after getting on stays off: the answered request is not taken again.
         log.Interact(Player, false, false);
+        Assert.True(Riding(log));
         Frame.Run(0.5f);
         log.Interact(Player, false, false);
         Frame.Run(2f);
