@@ -195,8 +195,7 @@ public class Player : Humanoid
         {
             return true;
         }
-        if (mode == RequirementMode.CanBuild && piece.m_craftingStation != null
-            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null)
+        if (mode == RequirementMode.CanBuild && !StationInRange(piece))
         {
             return false;
         }
@@ -224,14 +223,17 @@ public class Player : Humanoid
     // A piece can be taken down only near the station it is built at.
     public bool CheckCanRemovePiece(Piece piece)
     {
-        if (!m_noPlacementCost && piece.m_craftingStation != null
-            && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null)
+        if (!m_noPlacementCost && !StationInRange(piece))
         {
             Message(MessageHud.MessageType.Center, "$msg_missingstation");
             return false;
         }
         return true;
     }
+
+    // The piece needs no station, or one of its kind is in build range of the player.
+    private bool StationInRange(Piece piece) => piece.m_craftingStation == null
+        || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) != null;
 
     public bool HaveStamina(float amount) => m_stamina >= amount;
 
