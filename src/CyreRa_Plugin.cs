@@ -320,19 +320,19 @@ namespace CyreRa {
     [HarmonyPatch(typeof(Player), "CheckCanRemovePiece")]
     static class RemoveLogAtWorkbenchPatch {
         static void Prefix(Piece piece, out CraftingStation __state) {
-            __state = null;
+            __state = piece?.m_craftingStation;
             if (piece == null || piece.GetComponent<HoverLog>() == null) return;
             var workbench = ZNetScene.instance?.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
             if (workbench == null) return;
-            __state = piece.m_craftingStation;
             // Removal rules are checked against the workbench, and the postfix puts the log's own
             // station back afterwards.
             piece.m_craftingStation = workbench;
         }
 
         static void Postfix(Piece piece, CraftingStation __state) {
-            // A null state means nothing was swapped, so the piece is left untouched.
-            if (__state != null) piece.m_craftingStation = __state;
+            // The state is the station the piece had, even none, so putting it back is harmless
+            // when nothing was swapped.
+            if (piece != null) piece.m_craftingStation = __state;
         }
     }
 }

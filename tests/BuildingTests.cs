@@ -106,5 +106,10 @@ public class BuildingTests : GameTest
         Station("piece_workbench", 1);
         Assert.True(Player.CheckCanRemovePiece(piece));
         Assert.Equal("forge", piece.m_craftingStation.name);
+
+        // A log with no station of its own is left with none.
+        piece.m_craftingStation = null;
+        Assert.True(Player.CheckCanRemovePiece(piece));
+        Assert.Null(piece.m_craftingStation);
     }
 }
