@@ -63,10 +63,15 @@ public static class HoverLogPrefabs
             prefab.GetComponent<Piece>().m_craftingStation = StationFor(variant, hammer) ?? workbench;
 
             // Disabled variants are still made and registered with ZNetScene, so logs already
-            // placed in a world can load. They just aren't put on the hammer.
+            // placed in a world can load. They just aren't on the hammer, which keeps its pieces
+            // from one world to the next.
             if (variant.Enabled.Value && !hammer.m_pieces.Contains(prefab))
             {
                 hammer.m_pieces.Add(prefab);
+            }
+            else if (!variant.Enabled.Value)
+            {
+                hammer.m_pieces.Remove(prefab);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -39,6 +40,23 @@ public class HammerTests : GameTest
             Assert.Equal(variant.Tint, new Color(pixel.r, pixel.g, pixel.b));
         }
         Assert.Contains("[Info   :CyreRa] Wolf: walk 2, run 9 m/s", m_game.StartupLog);
+    }
+
+    [Fact]
+    public void ALogThatIsNoLongerBuildableLeavesTheHammer()
+    {
+        ConfigEntry<bool> buildable = HoverLogVariant.Get("Wood").Enabled;
+        buildable.Value = false;
+        try
+        {
+            HoverLogPrefabs.Build(ObjectDB.instance);
+            Assert.DoesNotContain(HoverLogPrefabs.PrefabFor("Wood"), Hammer.m_pieces);
+        }
+        finally
+        {
+            buildable.Value = true;
+            HoverLogPrefabs.Build(ObjectDB.instance);
+        }
     }
 
     [Fact]
