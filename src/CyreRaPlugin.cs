@@ -321,7 +321,7 @@ public class CyreRaPlugin : BaseUnityPlugin
         // flags and writes the new stamp, so the resets apply once. With the stamp already at 6,
         // all the flags above are false and nothing is reset. A new config file has stamp 0, so it
         // goes through every reset, which only puts settings back to their defaults.
-        if (stamp.Value < 6)
+        if (stamp.Value < CurrentBalanceVersion)
         {
             // The flags are true only during the variant binding loop above. Anything that reads
             // them later sees false.
@@ -358,14 +358,5 @@ public class CyreRaPlugin : BaseUnityPlugin
             instance.Config.Reload();
             Log.LogInfo("Config reloaded from disk.");
         }
-    }
-
-    /// <summary>
-    /// Inside this class this nested type hides the outer one of the same name. Both the reload
-    /// button and the SledAnimals editor are created from this one.
-    /// </summary>
-    private class ConfigurationManagerAttributes
-    {
-        public Action<ConfigEntryBase>? CustomDrawer;
     }
 }
