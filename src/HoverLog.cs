@@ -786,7 +786,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
   private void CheckUnansweredRequest()
   {
     // After 1.5 s with no answer this client takes ownership and grants itself control.
-    if (m_controlRequestedAt <= 0f || Time.time - m_controlRequestedAt < FreeFallMargin)
+    if (m_controlRequestedAt <= 0f || Time.time - m_controlRequestedAt < 1.5f)
       return;
     m_controlRequestedAt = 0f;
     Player player = Player.m_localPlayer;
@@ -932,7 +932,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     float bob = Mathf.Sin(m_swimPhase) * 0.05f * wiggle;
     float swing = Mathf.Sin(m_swimPhase * 0.5f) * CyreRaPlugin.FishWiggle.Value * (0.3f + 0.7f * Delta);
     m_fishModel.localPosition = m_fishModelPos + Vector3.up * bob;
-    m_fishModel.localRotation = Quaternion.Euler(Mathf.Cos(m_swimPhase) * FreeFallMargin * wiggle, swing, 0f) * m_fishModelRot;
+    m_fishModel.localRotation = Quaternion.Euler(Mathf.Cos(m_swimPhase) * 1.5f * wiggle, swing, 0f) * m_fishModelRot;
     if (m_fishSaddle != null)
       m_fishSaddle.localPosition = m_fishSaddlePos + Vector3.up * bob;
   }
@@ -1084,7 +1084,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     FindCartEffects();
     (wrecked ? s_breakEffect : s_hitEffect)?.Create(point, Quaternion.identity);
     // shake the frame briefly, longer when it breaks
-    m_shakeUntil = Time.time + (wrecked ? RamCooldown : 0.3f);
+    m_shakeUntil = Time.time + (wrecked ? 0.6f : 0.3f);
   }
 
   // rapid jitter on the frame while struck, settling after the hit
@@ -1396,7 +1396,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     {
       float floatDrop = CyreRaPlugin.SeatHeight.Value + m_seatLift;
       Vector3 planarVel = new(vel.x, 0f, vel.z);
-      float accel = Mathf.Clamp01(planarVel.magnitude / Mathf.Max(1f, RamCooldown * m_v.MaxSpeedCfg.Value));
+      float accel = Mathf.Clamp01(planarVel.magnitude / Mathf.Max(1f, 0.6f * m_v.MaxSpeedCfg.Value));
       // Swimming heights are measured against the seat, so the rider's seat stays near the
       // waterline.
       height = Mathf.Lerp(-0.3f, 0.05f, accel) - floatDrop;
@@ -1423,13 +1423,13 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     FitToGround(pos, groundHeight, Quaternion.Euler(0f, m_yaw, 0f), speed, maxClimb, out float baseY, out Vector3 groundUp);
     float targetY = baseY + height;
     float gap = targetY - pos.y;
-    float gravity = Physics.gravity.y * m_v.FallGravityCfg.Value * (1f + Mathf.Max(0f, -pitchUp) * FreeFallMargin); // falls faster nose down
+    float gravity = Physics.gravity.y * m_v.FallGravityCfg.Value * (1f + Mathf.Max(0f, -pitchUp) * 1.5f); // falls faster nose down
     // a hop ends once it comes back down to the hover line
     if (m_airborne && vel.y <= 0f && gap > -0.2f)
       m_airborne = false;
     // Only more than 1.5 above the target counts as airborne, so small bumps are held by the
     // spring.
-    bool inAir = m_airborne || gap < -1.5f; // the margin keeps taking off gentle
+    bool inAir = m_airborne || gap < -FreeFallMargin; // the margin keeps taking off gentle
     if (!inAir)
       m_airHopsUsed = 0;
     // a hard landing softens the spring for a moment
@@ -1529,7 +1529,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     float heel = -turn * Mathf.Clamp01(Mathf.Abs(fz) / Mathf.Max(1f, m_v.MaxSpeedCfg.Value)) * 18f;
     m_roll = Mathf.Lerp(m_roll, heel, 4f * dt);
     // the pitch never exceeds the climb limit
-    float maxPitch = Mathf.Min(CyreRaPlugin.MaxPitch.Value * (m_v.IsFish ? FreeFallMargin : 1f), maxClimb);
+    float maxPitch = Mathf.Min(CyreRaPlugin.MaxPitch.Value * (m_v.IsFish ? 1.5f : 1f), maxClimb);
     m_pitch = Mathf.Lerp(m_pitch, pitchUp * maxPitch, (m_v.IsFish ? 2.5f : 4f) * dt);
     float settle = inAir ? 0f : m_sled != null ? 0.4f : 1f; // a sled follows the ground only partly
     // cap the tilt to the ground at the climb limit
