@@ -111,11 +111,11 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     }
     if (m_frame.Find("deck")?.GetComponent<BoxCollider>() is BoxCollider deck)
     {
-      Vector3 size2 = deck.size;
+      Vector3 deckSize = deck.size;
       // Only the deck's length is rescaled; its width and height stay as authored and grow with
       // the frame scale.
-      size2.z = 0.8f * m_v.Length / lengthScale;
-      deck.size = size2;
+      deckSize.z = 0.8f * m_v.Length / lengthScale;
+      deck.size = deckSize;
     }
   }
 
@@ -300,9 +300,9 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
   private void TakeFuelOut(Player player)
   {
     // Only whole items come out; 3.7 fuel gives 3 items and 0.7 stays in the tank.
-    int blueberries = Mathf.FloorToInt(GetFuel());
+    int items = Mathf.FloorToInt(GetFuel());
     ItemDrop.ItemData data = FuelItemData();
-    if (blueberries <= 0 || data == null)
+    if (items <= 0 || data == null)
     {
       player.Message(MessageHud.MessageType.Center,
         Localization.instance.Localize("There's no whole " + FuelName() + " left in it"));
@@ -310,14 +310,14 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     }
     // Sent before the item is handed over; if the inventory is full the items are dropped at the
     // player's feet instead of lost.
-    m_nview.InvokeRPC("CyreRa_AddFuel", -blueberries);
+    m_nview.InvokeRPC("CyreRa_AddFuel", -items);
     ItemDrop.ItemData clone = data.Clone();
-    clone.m_stack = blueberries;
+    clone.m_stack = items;
     if (!player.GetInventory().AddItem(clone))
-      ItemDrop.DropItem(data, blueberries,
+      ItemDrop.DropItem(data, items,
         player.transform.position + player.transform.forward * 0.5f + Vector3.up * 0.5f, Quaternion.identity);
     player.Message(MessageHud.MessageType.Center,
-      Localization.instance.Localize($"Took out {blueberries} {FuelName()}"));
+      Localization.instance.Localize($"Took out {items} {FuelName()}"));
   }
 
   // the piece is torn down: give back what's inside
@@ -339,14 +339,14 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
       m_nview.GetZDO().Set(s_coreKey, false);
       ItemDrop.DropItem(core.m_itemData, 1, transform.position + Vector3.up * 0.5f, Quaternion.identity);
     }
-    int blueberries = Mathf.FloorToInt(GetFuel());
+    int items = Mathf.FloorToInt(GetFuel());
     ItemDrop.ItemData data = FuelItemData();
-    if (blueberries <= 0 || data == null)
+    if (items <= 0 || data == null)
       return;
     // The tank is zeroed before the drop for the same reason; any fraction below one item is lost
     // with the piece.
     m_nview.GetZDO().Set(s_fuelKey, 0f);
-    ItemDrop.DropItem(data, blueberries, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+    ItemDrop.DropItem(data, items, transform.position + Vector3.up * 0.5f, Quaternion.identity);
   }
 
   // --- durability: collisions and hits wear it down; wrecked logs won't rise ---
@@ -925,12 +925,12 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     // Speed is measured from movement, so non-owners moved by sync also swim at the right pace.
     float speed = dt > 0f ? Vector3.Distance(transform.position, m_lastSwimPos) / dt : 0f;
     m_lastSwimPos = transform.position;
-    float Delta = Mathf.Clamp01(speed / Mathf.Max(1f, m_v.MaxSpeedCfg.Value));
+    float pace = Mathf.Clamp01(speed / Mathf.Max(1f, m_v.MaxSpeedCfg.Value));
     // Example: at rest the phase advances 1.2 rad/s, at full speed 6.2 rad/s.
-    m_swimPhase += dt * (1.2f + 5f * Delta);
+    m_swimPhase += dt * (1.2f + 5f * pace);
     float wiggle = CyreRaPlugin.FishWiggle.Value / 7f;
     float bob = Mathf.Sin(m_swimPhase) * 0.05f * wiggle;
-    float swing = Mathf.Sin(m_swimPhase * 0.5f) * CyreRaPlugin.FishWiggle.Value * (0.3f + 0.7f * Delta);
+    float swing = Mathf.Sin(m_swimPhase * 0.5f) * CyreRaPlugin.FishWiggle.Value * (0.3f + 0.7f * pace);
     m_fishModel.localPosition = m_fishModelPos + Vector3.up * bob;
     m_fishModel.localRotation = Quaternion.Euler(Mathf.Cos(m_swimPhase) * 1.5f * wiggle, swing, 0f) * m_fishModelRot;
     if (m_fishSaddle != null)
@@ -991,9 +991,9 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     int hits = Physics.OverlapCapsuleNonAlloc(centre - axis * halfLine, centre + axis * halfLine, radius, s_overlaps, mask, QueryTriggerInteraction.Ignore);
     for (int i = 0; i < hits; i++)
     {
-      Collider col2 = s_overlaps[i];
+      Collider other = s_overlaps[i];
       // Parts of the log's own body and characters are not obstacles for this test.
-      if (col2.attachedRigidbody != m_body && col2.GetComponentInParent<Character>() == null)
+      if (other.attachedRigidbody != m_body && other.GetComponentInParent<Character>() == null)
         return true;
     }
     return false;
@@ -1038,7 +1038,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
       return;
     ZDO zdo = m_nview.GetZDO();
     // A changed revision counts as one network update; the gap between them shows stutter.
-    if ((long)zdo.DataRevision != m_lastRevision)
+    if (zdo.DataRevision != m_lastRevision)
     {
       if (m_lastRevisionTime > 0f)
         m_longestGap = Mathf.Max(m_longestGap, Time.time - m_lastRevisionTime);
@@ -1178,7 +1178,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
   }
 
   private long GetUser() =>
-    m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : (long)0;
+    m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
 
   private bool IsLocalUser()
   {
@@ -1362,9 +1362,8 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     if (locallyDriven && !UpdateLoad(dt))
       locallyDriven = false;
     float floatFactor = locallyDriven ? Performance(m_load) : 1f;
-    bool depleted = locallyDriven && !BurnFuel(dt);
     // no more joy rides on an empty tank
-    bool dead = locallyDriven && depleted;
+    bool dead = locallyDriven && !BurnFuel(dt);
     if (dead)
     {
       m_boost = false;
@@ -1379,10 +1378,9 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
       ThrowRider("You went under and lost your grip");
       locallyDriven = false;
     }
-    float power = floatFactor;
     // The square root softens the load penalty on hover height: performance 0.25 still gives half
     // height.
-    float factor = Mathf.Sqrt(power);
+    float factor = Mathf.Sqrt(floatFactor);
     // crouch, when set to lower, drops the log to a low profile
     bool crouching = m_crouchHeld && CyreRaPlugin.Crouch.Value == CrouchAction.Lower;
     float maxClimb = m_v.MaxClimbCfg.Value;
@@ -1461,7 +1459,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     // --- driving ---
     float drive = Mathf.Clamp(m_moveInput.z, -1f, 1f);
     float strafe = Mathf.Clamp(m_moveInput.x, -1f, 1f);
-    float turnSpeed = m_v.TurnSpeedCfg.Value * power;
+    float turnSpeed = m_v.TurnSpeedCfg.Value * floatFactor;
     float side = 0f; // sideways input: only while the view steers
     float turn; // -1..1 share of the turn speed this step
     if (CyreRaPlugin.Steering.Value == SteeringMode.Keys || !locallyDriven || m_sled != null)
@@ -1508,14 +1506,14 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
       targetSide = 0f;
     }
 
-    float accelStat = (m_sled != null ? m_sled.Acceleration() : m_v.AccelerationCfg.Value) * power;
+    float accelStat = (m_sled != null ? m_sled.Acceleration() : m_v.AccelerationCfg.Value) * floatFactor;
     // slowing down is quicker than speeding up, quicker still when braking or in deep water
-    float braking2 = accelStat * (braking ? 3f : 1.5f) * (inChannel ? 2f : 1f);
+    float slowing = accelStat * (braking ? 3f : 1.5f) * (inChannel ? 2f : 1f);
     float fz = Vector3.Dot(vel, fwd);
     float sx = Vector3.Dot(vel, right);
     // Accelerating uses the normal rate; slowing, braking or reversing uses the faster braking
     // rate.
-    fz = Mathf.MoveTowards(fz, targetForward, (Mathf.Abs(targetForward) > Mathf.Abs(fz) && Mathf.Sign(targetForward) == Mathf.Sign(fz) ? accelStat : braking2) * dt);
+    fz = Mathf.MoveTowards(fz, targetForward, (Mathf.Abs(targetForward) > Mathf.Abs(fz) && Mathf.Sign(targetForward) == Mathf.Sign(fz) ? accelStat : slowing) * dt);
     // With no sideways input the variant's grip pulls sideways drift to zero.
     sx = Mathf.MoveTowards(sx, targetSide, (targetSide != 0f ? accelStat : m_v.Grip) * dt); // sideways never slides forever
     // ground ahead steeper than the log can climb pushes it back
@@ -1584,8 +1582,7 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
     // ground ahead under water doesn't count
     if (float.IsNegativeInfinity(aheadY) || ZoneSystem.instance != null && ZoneSystem.instance.m_waterLevel >= aheadY)
       return false;
-    // 57.29578 converts radians to degrees.
-    float climbing = Mathf.Atan2(aheadY - surfaceY, reach) * 57.29578f;
+    float climbing = Mathf.Atan2(aheadY - surfaceY, reach) * Mathf.Rad2Deg;
     return climbing > climb;
   }
 
@@ -1828,8 +1825,8 @@ public class HoverLog : MonoBehaviour, Interactable, Hoverable, IDoodadControlle
 
   // --- ramming (owner side; the damage rides the normal hit RPCs to the target) ---
 
-  private readonly System.Collections.Generic.Dictionary<int, float> m_lastCloudHit = new();
-  private readonly System.Collections.Generic.Dictionary<int, float> m_lastRamTime = new();
+  private readonly Dictionary<int, float> m_lastCloudHit = new();
+  private readonly Dictionary<int, float> m_lastRamTime = new();
 
   private void OnCollisionEnter(Collision collision)
   {
