@@ -10,7 +10,7 @@ namespace CyreRa;
 internal static class HoverLogDisguise
 {
     public const string VariantKey = "CyreRa_variant";
-    public static readonly int VariantHash = "CyreRa_variant".GetStableHashCode();
+    public static readonly int VariantHash = VariantKey.GetStableHashCode();
     private static readonly int OffsetHash = "CyreRa_offset".GetStableHashCode();
     private static readonly Vector3 LegacyOffset = new Vector3(90f, 0f, 0f); // for logs saved without a stored offset
 
@@ -66,7 +66,7 @@ internal static class HoverLogDisguise
     private static float LongSide(Vector3 size) => Mathf.Max(size.x, Mathf.Max(size.y, size.z));
 
     // Long side and middle side of a vanilla tree log, or null for anything else.
-    public static (float length, float end)? SizeOf(int prefabHash)
+    public static (float length, float width)? SizeOf(int prefabHash)
     {
         // Only logs that qualify are cached; a null result is looked up again on the next call.
         if (s_sizes.TryGetValue(prefabHash, out var cached)) return cached;
@@ -76,9 +76,8 @@ internal static class HoverLogDisguise
         if (!prefab || prefab.GetComponent<TreeLog>() == null || SyncsScale(prefab)) return null;
         var b = HoverLogPrefabs.Bounds(prefab.transform).size;
         // The middle side is the sum of all three minus the longest and shortest; for a size of 1,
-        // 4, 2 that gives length 4 and end 2.
-        var q = s_sizes[prefabHash] = (LongSide(b), b.x + b.y + b.z - LongSide(b) - Mathf.Min(b.x, Mathf.Min(b.y, b.z)));
-        return q;
+        // 4, 2 that gives length 4 and width 2.
+        return s_sizes[prefabHash] = (LongSide(b), b.x + b.y + b.z - LongSide(b) - Mathf.Min(b.x, Mathf.Min(b.y, b.z)));
     }
 
     // Fish variants show as their own vanilla item, if it can follow a moving log.
@@ -87,21 +86,21 @@ internal static class HoverLogDisguise
         if (!CyreRaPlugin.FishDisguise.Value || !ZNetScene.instance) return null;
         var hoverVariant = HoverLogVariant.Get(variant);
         if (hoverVariant == null || !hoverVariant.IsFish) return null;
-        var piece = ZNetScene.instance.GetPrefab(hoverVariant.WoodItem);
+        var fish = ZNetScene.instance.GetPrefab(hoverVariant.WoodItem);
         // Without ZSyncTransform the vanilla item would not follow the moving log on a vanilla
         // client.
-        if (!piece || piece.GetComponent<ZSyncTransform>() == null)
+        if (!fish || fish.GetComponent<ZSyncTransform>() == null)
         {
             CyreRaPlugin.Log.LogWarning(variant + ": the vanilla " + hoverVariant.WoodItem +
                 " can't follow a moving log, so it shows as a tree log to players without the mod.");
             return null;
         }
-        var size = HoverLogPrefabs.Bounds(piece.transform).size;
+        var size = HoverLogPrefabs.Bounds(fish.transform).size;
         // Same axis rule as tree logs, but X is yawed by +90 here and by -90 for tree logs.
         var euler = size.y >= size.x && size.y >= size.z ? new Vector3(90f, 0, 0)
             : size.x >= size.z ? new Vector3(0f, 90f, 0) : Vector3.zero;
-        CyreRaPlugin.Log.LogInfo($"{variant} logs show as the vanilla {piece.name} to players without the mod (size {size}, turn {euler}).");
-        return (piece.name.GetStableHashCode(), euler);
+        CyreRaPlugin.Log.LogInfo($"{variant} logs show as the vanilla {fish.name} to players without the mod (size {size}, turn {euler}).");
+        return (fish.name.GetStableHashCode(), euler);
     }
 
     private static bool SyncsScale(GameObject prefab)
@@ -128,7 +127,7 @@ internal static class HoverLogDisguise
     private static readonly Dictionary<string, (int prefab, Vector3 euler)> s_disguises = new();
     // The scale a disguise syncs to its clients, per variant.
     private static readonly Dictionary<string, Vector3> s_scales = new();
-    private static readonly Dictionary<int, (float length, float end)> s_sizes = new();
+    private static readonly Dictionary<int, (float length, float width)> s_sizes = new();
     private static bool s_listed;
 
     private static (int prefab, Vector3 euler) DisguiseFor(string variant)
@@ -148,7 +147,7 @@ internal static class HoverLogDisguise
         {
             var hints = s_hints.TryGetValue(variant, out var named) ? named
                 : variant.StartsWith("Fish") ? s_hints["Fish2"] : System.Array.Empty<string>();
-            var scanned = ZNetScene.instance.m_prefabs
+            var candidates = ZNetScene.instance.m_prefabs
                 .Where(p => p != null && p.GetComponent<TreeLog>() != null && p.GetComponent<ZSyncTransform>() != null
                     && p.name.ToLowerInvariant().Contains("log")
                     && !p.name.ToLowerInvariant().Contains("old") && !p.name.ToLowerInvariant().Contains("troll"))
@@ -156,19 +155,19 @@ internal static class HoverLogDisguise
                 {
                     var s = HoverLogPrefabs.Bounds(p.transform).size;
                     var name = p.name.ToLowerInvariant();
-                    return (prefab: p, length: s, half: name.Contains("half"),
+                    return (prefab: p, size: s, half: name.Contains("half"),
                         named: hints.Any(name.Contains), scalable: SyncsScale(p));
                 })
-                .OrderBy(c => c.named && (c.scalable || LongSide(c.length) <= 5f) ? 0 : 1) // a hinted log that fits
+                .OrderBy(c => c.named && (c.scalable || LongSide(c.size) <= 5f) ? 0 : 1) // a hinted log that fits
                 .ThenBy(c => c.half ? 0 : 1)                                               // half logs first
-                .ThenBy(c => c.length.x * c.length.y * c.length.z);
-            var candidates = scanned.ToList();
+                .ThenBy(c => c.size.x * c.size.y * c.size.z)
+                .ToList();
             // The candidate list is logged once per session, not once per variant.
             if (!s_listed)
             {
                 s_listed = true;
                 CyreRaPlugin.Log.LogInfo("Vanilla tree logs available as disguises: " +
-                    string.Join(", ", candidates.Select(c => $"{c.prefab.name} {c.length}{(c.scalable ? " scalable" : "")}")));
+                    string.Join(", ", candidates.Select(c => $"{c.prefab.name} {c.size}{(c.scalable ? " scalable" : "")}")));
             }
             var pick = candidates.Count > 0 ? candidates[0].prefab : null;
             if (pick)

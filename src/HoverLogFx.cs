@@ -51,30 +51,30 @@ public static class HoverLogFx
 
         // Each effect gets its own color, size and fall.
         var startColor = variant.Glow;
-        float life, size0, size1, speed, gravity;
+        float life, size0, size1, perMetre, gravity;
         switch (variant.Fx)
         {
             case TrailFx.Poison:
                 startColor = new Color(0.35f, 0.75f, 0.2f, 0.2f);
-                life = 4f; size0 = 0.8f; size1 = 1.5f; speed = 0.9f; gravity = -0.01f;
+                life = 4f; size0 = 0.8f; size1 = 1.5f; perMetre = 0.9f; gravity = -0.01f;
                 shape.radius = 0.8f;
                 break;
             case TrailFx.Sparkles:
-                life = 2.5f; size0 = 0.08f; size1 = 0.22f; speed = 6f; gravity = -0.15f;
+                life = 2.5f; size0 = 0.08f; size1 = 0.22f; perMetre = 6f; gravity = -0.15f;
                 shape.radius = 0.5f;
                 break;
             case TrailFx.Embers:
                 startColor = new Color(1f, 0.5f, 0.15f, 1f);
-                life = 1.2f; size0 = 0.06f; size1 = 0.16f; speed = 5f; gravity = -0.3f;
+                life = 1.2f; size0 = 0.06f; size1 = 0.16f; perMetre = 5f; gravity = -0.3f;
                 break;
             case TrailFx.Dust:
                 startColor = new Color(0.6f, 0.52f, 0.42f, 0.12f);
-                life = 1.2f; size0 = 0.2f; size1 = 0.45f; speed = 0.6f; gravity = 0.02f;
+                life = 1.2f; size0 = 0.2f; size1 = 0.45f; perMetre = 0.6f; gravity = 0.02f;
                 shape.radius = 0.5f;
                 break;
             default:
                 startColor.a = 0.8f;
-                life = 1f; size0 = 0.05f; size1 = 0.12f; speed = 2.5f; gravity = -0.05f;
+                life = 1f; size0 = 0.05f; size1 = 0.12f; perMetre = 2.5f; gravity = -0.05f;
                 break;
         }
         float opacity = CyreRaPlugin.TrailOpacity.Value;
@@ -87,8 +87,8 @@ public static class HoverLogFx
         main.startLifetime = new ParticleSystem.MinMaxCurve(life * 0.7f, life);
         main.startSize = new ParticleSystem.MinMaxCurve(size0, size1);
         main.gravityModifier = gravity;
-        // The speed value here sets particles per metre of travel, scaled by the density setting.
-        emission.rateOverDistance = speed * CyreRaPlugin.TrailDensity.Value;
+        // Particles per metre of travel, scaled by the density setting.
+        emission.rateOverDistance = perMetre * CyreRaPlugin.TrailDensity.Value;
         var cot = ps.colorOverLifetime;
         cot.enabled = true;
         var fade = new Gradient();
