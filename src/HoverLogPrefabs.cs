@@ -270,18 +270,18 @@ public static class HoverLogPrefabs
         }
 
         // The physics run on the frame's own axis, so the log turns the way it's pointing.
-        CapsuleCollider roll = frame.AddComponent<CapsuleCollider>();
+        CapsuleCollider capsule = frame.AddComponent<CapsuleCollider>();
         // Direction 2 is the z axis, the one the log's length is laid along.
-        roll.direction = 2;
+        capsule.direction = 2;
         // 0.225 × Thickness is the radius, matching the half-thickness of the fitted model.
-        roll.radius = 0.225f * variant.Thickness;
-        roll.height = variant.Length;
+        capsule.radius = 0.225f * variant.Thickness;
+        capsule.height = variant.Length;
 
         // And a collider of its own on top for the rider.
         GameObject deck = new("deck");
         deck.transform.SetParent(frameTransform, false);
         BoxCollider top = deck.AddComponent<BoxCollider>();
-        float buoyRadius = 0.225f * variant.Thickness;
+        float radius = 0.225f * variant.Thickness;
         if (variant.Sled)
         {
             top.size = new Vector3(1.5f, 0.3f, variant.Length + 0.5f);
@@ -290,10 +290,10 @@ public static class HoverLogPrefabs
         else
         {
             // The top of the log where the saddle is, raised by how far a fish rises above it.
-            top.size = new Vector3(Mathf.Max(2.6f * buoyRadius, 1.2f), 0.06f, 0.85f * variant.Length);
+            top.size = new Vector3(Mathf.Max(2.6f * radius, 1.2f), 0.06f, 0.85f * variant.Length);
             // For example, with Thickness 1 and no fish the deck sits at 0.225 + 0.12 = 0.345
             // above the frame.
-            top.center = new Vector3(0f, buoyRadius + 0.12f + seatLift, 0f);
+            top.center = new Vector3(0f, radius + 0.12f + seatLift, 0f);
         }
         deck.layer = layer;
 
@@ -316,19 +316,19 @@ public static class HoverLogPrefabs
         zsync.m_syncRotation = true;
         zsync.m_syncBodyVelocity = true;
 
-        Piece template_p = template != null ? template.GetComponent<Piece>() : null;
+        Piece templatePiece = template != null ? template.GetComponent<Piece>() : null;
         Piece piece = prefab.AddComponent<Piece>();
         piece.m_name = variant.Name;
         piece.m_description = variant.Describe();
 
         // The mod's icon, or the template's when there is none.
-        piece.m_icon = Icon(variant) ?? template_p?.m_icon;
+        piece.m_icon = Icon(variant) ?? templatePiece?.m_icon;
         piece.m_category = Piece.PieceCategory.Misc;
         piece.m_usage = Piece.UsageTagFlags.NotInTutorial;
         piece.m_craftingStation = workbench;
-        if (template_p != null)
+        if (templatePiece != null)
         {
-            piece.m_placeEffect = template_p.m_placeEffect;
+            piece.m_placeEffect = templatePiece.m_placeEffect;
         }
         piece.m_resources = Requirements(variant, db);
 
@@ -499,8 +499,7 @@ public static class HoverLogPrefabs
         // Or else the first of the variant's hinted pieces, then wood_pole2, then any wooden log.
         foreach (string hint in variant.TemplateHints)
         {
-            string wanted = hint;
-            GameObject found = menu.FirstOrDefault(p => p.name == wanted);
+            GameObject found = menu.FirstOrDefault(p => p.name == hint);
             if (found != null)
             {
                 return found;
@@ -602,12 +601,12 @@ public static class HoverLogPrefabs
         native = Bounds(visual.transform, root);
         if (native.size.y > FishMaxHeight)
         {
-            Vector3 pitch = Quaternion.Inverse(saved) * Vector3.up;
+            Vector3 up = Quaternion.Inverse(saved) * Vector3.up;
             // Only the axis that points up in the frame is shrunk. A fish 2.2 tall gives a factor
             // of 1 − (1 − 1.1/2.2) = 0.5 on that axis and 1 on the others.
-            Vector3 lean = Vector3.one - new Vector3(Mathf.Abs(pitch.x), Mathf.Abs(pitch.y), Mathf.Abs(pitch.z))
+            Vector3 squash = Vector3.one - new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z))
                                          * (1f - FishMaxHeight / native.size.y);
-            visual.transform.localScale = Vector3.Scale(visual.transform.localScale, lean);
+            visual.transform.localScale = Vector3.Scale(visual.transform.localScale, squash);
             native = Bounds(visual.transform, root);
         }
 
