@@ -24,7 +24,7 @@ public class HoverSled : MonoBehaviour
     }
 
     /// The two pulling slots.
-    public Transform[] m_slots = new Transform[2];
+    public Transform[] m_slots = new Transform[Slots];
     public Transform m_passengerSeat;
     public Container m_storage;
 
@@ -412,7 +412,7 @@ public class HoverSled : MonoBehaviour
             RebuildTeam();
         }
         // speed of the sled since the last frame drives the run animation
-        float sideways = Time.deltaTime > 0f
+        float speed = Time.deltaTime > 0f
             ? Vector3.Distance(transform.position, m_lastPos) / Time.deltaTime
             : 0f;
         m_lastPos = transform.position;
@@ -430,7 +430,7 @@ public class HoverSled : MonoBehaviour
             // check the water at the animal's own model and set both flags
             Transform visual = m_visuals[i];
             bool inWater = visual != null && InWater(visual.position + Vector3.up * 0.3f);
-            SetParam(i, "forward_speed", animal.Pulling ? Mathf.Min(sideways, 12f) : Mathf.Min(sideways, 1.5f));
+            SetParam(i, "forward_speed", animal.Pulling ? Mathf.Min(speed, 12f) : Mathf.Min(speed, 1.5f));
             SetParam(i, "onGround", !inWater);
             SetParam(i, "inWater", inWater);
             if (!animal.Pulling)

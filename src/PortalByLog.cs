@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace CyreRa;
 
-// ---- Placement ----
-
 /// <summary>Teleports the player when a hover log's frame enters a portal trigger.</summary>
 internal static class PortalByLog
 {
@@ -23,7 +21,7 @@ internal static class PortalByLog
     {
         if (!MountedPortal.Active && !player.IsTeleporting())
         {
-            CapsuleCollider? frame = log.Frame!.GetComponent<CapsuleCollider>();
+            CapsuleCollider? frame = log.Frame.GetComponent<CapsuleCollider>();
             if (frame is not null)
             {
                 Transform t = frame.transform;
@@ -38,9 +36,9 @@ internal static class PortalByLog
                 TeleportWorld? world = null;
                 for (int i = 0; i < n && world == null; ++i)
                 {
-                    if (s_hits![i].isTrigger)
+                    if (s_hits[i].isTrigger)
                     {
-                        TeleportWorldTrigger? trigger = s_hits[i]!.GetComponentInParent<TeleportWorldTrigger>();
+                        TeleportWorldTrigger? trigger = s_hits[i].GetComponentInParent<TeleportWorldTrigger>();
                         if (trigger is not null)
                         {
                             world = trigger.m_teleportWorld;

@@ -52,7 +52,7 @@ public class SledSpecies
             return mon.m_consumeItems.Where(i => i != null);
         return CyreRaPlugin.HareFood.Value.Split(',')
             .Select(n => ObjectDB.instance?.GetItemPrefab(n.Trim())?.GetComponent<ItemDrop>())
-            .Where(i => i != null).Select(i => i);
+            .Where(i => i != null);
     }
 }
 
